@@ -70,10 +70,10 @@ namespace EvriRen.Modules.LanraVexNews
 					if (File.Exists(strFilePath))
 					{
 						FileInfo theFile = new FileInfo(strFilePath);
-						if (theFile.FullName.ToLowerInvariant().Contains("\\easydnnnewsexport\\customfields\\") 
-							|| theFile.FullName.ToLowerInvariant().Contains("\\easydnnnewsexport\\newsexport\\") 
-							|| theFile.FullName.ToLowerInvariant().Contains("\\desktopmodules\\easydnnnews\\templates\\")
-							|| theFile.FullName.ToLowerInvariant().Contains("\\desktopmodules\\easydnnnews\\presets\\customfields\\"))
+						if (theFile.FullName.ToLowerInvariant().Replace('/', '\\').Contains("\\lanravexnewsexport\\customfields\\") 
+							|| theFile.FullName.ToLowerInvariant().Replace('/', '\\').Contains("\\lanravexnewsexport\\newsexport\\") 
+							|| theFile.FullName.ToLowerInvariant().Replace('/', '\\').Contains("\\desktopmodules\\lanravexnews\\templates\\")
+							|| theFile.FullName.ToLowerInvariant().Replace('/', '\\').Contains("\\desktopmodules\\lanravexnews\\presets\\customfields\\"))
 						{
 							PageResponse(strFileName, strFilePath);
 						}
