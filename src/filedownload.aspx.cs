@@ -112,7 +112,7 @@ namespace EvriRen.Modules.LanraVexNews
                     _Response.AddHeader("Connection", "Keep-Alive");
                     _Response.ContentType = "application/octet-stream";
                     _Response.AddHeader("Content-Disposition", "attachment;filename=" + HttpUtility.UrlEncode(_fileName, System.Text.Encoding.UTF8));
-                    _Response.Charset = System.Text.Encoding.UTF8.EncodingName;
+                    _Response.Charset = System.Text.Encoding.UTF8.WebName;
                     _Response.ContentEncoding = System.Text.Encoding.GetEncoding("UTF-8");
 
                     long p = myFile.Length;
