@@ -38,7 +38,7 @@ namespace EvriRen.Modules.LanraVexNews
 					DotNetNuke.Entities.Users.UserInfo objUserInfo = DotNetNuke.Entities.Users.UserController.GetCurrentUserInfo();
 					if (objUserInfo == null) return;
 					if (!objUserInfo.IsInRole(PortalSettings.AdministratorRoleName) & objUserInfo.IsSuperUser == false) return;
-					string strFileName = Request["file"].Trim().ToString();
+					string strFileName = Request["file"].Trim();
 					if (strFileName.Contains(".") == false) return;
 					// Get The File Map Path
 					string strFilePath = string.Empty;
@@ -47,19 +47,19 @@ namespace EvriRen.Modules.LanraVexNews
 					{
 						strFilePath = Server.MapPath(PortalSettings.HomeDirectory + "LanraVexNewsExport/CustomFields/" + strFileName);
 					}
-					else if (Request["type"].ToString().ToLower() == "preset")
+					else if (Request["type"].ToLower() == "preset")
 					{
 						strFilePath = Server.MapPath("/DesktopModules/LanraVexnews/Presets/CustomFields/" + strFileName);
 					}
-					else if (Request["type"].ToString().ToLower() == "export")
+					else if (Request["type"].ToLower() == "export")
 					{
 						strFilePath = Server.MapPath(PortalSettings.HomeDirectory + "LanraVexNewsExport/NewsExport/" + strFileName);
 					}
-					else if (Request["type"].ToString().ToLower() == "template")
+					else if (Request["type"].ToLower() == "template")
 					{
 						if (Request["path"] != null)
 						{
-							strFilePath = Server.MapPath(Request["path"].ToString() + strFileName);
+							strFilePath = Server.MapPath(Request["path"] + strFileName);
 						}
 					}
 					else
