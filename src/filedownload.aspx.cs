@@ -86,10 +86,10 @@ namespace EvriRen.Modules.LanraVexNews
 			}
 		}
 
-        private void PageResponse(string fileName, string fileUrl)
+        private void PageResponse(string fileName, string filePath)
         {
             this.Page.Response.Clear();
-            bool success = ResponseFile(this.Page.Request, this.Page.Response, fileName, fileUrl, 1024000);
+            bool success = ResponseFile(this.Page.Request, this.Page.Response, fileName, filePath, 1024000);
             if (!success)
             {
                 Response.Write("Downloading Error!");
@@ -115,9 +115,9 @@ namespace EvriRen.Modules.LanraVexNews
                     _Response.Charset = System.Text.Encoding.UTF8.WebName;
                     _Response.ContentEncoding = System.Text.Encoding.GetEncoding("UTF-8");
 
-                    long p = myFile.Length;
-                    byte[] fileBuffer = new byte[(int)p];
-                    myFile.Read(fileBuffer, 0, (int)p);
+                    long fileLength = myFile.Length;
+                    byte[] fileBuffer = new byte[(int)fileLength];
+                    myFile.Read(fileBuffer, 0, (int)fileLength);
                     myFile.Close();
                     _Response.BinaryWrite(fileBuffer);
                     return true;
